@@ -223,6 +223,7 @@ namespace RMBrowseTool
                 {
                     IPEndPoint localEP = new IPEndPoint(ip, PortNumber);
                     m_udpClient = new UdpClient(localEP);
+                    m_udpClient.EnableBroadcast = true;
                     m_udpClient.BeginReceive(Received, null);
                     m_udpClient.MulticastLoopback = false;
                 }

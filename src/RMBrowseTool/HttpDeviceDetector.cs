@@ -16,6 +16,7 @@ namespace RMBrowseTool
             Invalid = -1,
             NeedPassword = 0,
             Valid = 1,
+            AccessDenied = 2,
         }
 
         private ResultType m_result = ResultType.Invalid;
@@ -70,6 +71,10 @@ namespace RMBrowseTool
                     if (result)
                     {
                         result = SendPostAuthenticate();
+                        if (!result)
+                        {
+                            m_result = ResultType.AccessDenied;
+                        }
                     }
 
                     if (result)

@@ -27,6 +27,7 @@ namespace RMBrowseTool
         StartError,
         Skip,
         SendFinish,
+        Sending_DANTE,
     }
 
 

@@ -30,7 +30,15 @@ namespace RMBrowseTool
                                         MutexRights.FullControl, AccessControlType.Allow);
                 var securitySettings = new MutexSecurity();
                 securitySettings.AddAccessRule(allowEveryoneRule);
-                mutex.SetAccessControl(securitySettings);
+                try
+                {
+                    mutex.SetAccessControl(securitySettings);
+                }
+                catch (PlatformNotSupportedException)
+                {
+                    // This platform has no mutex access control; the mutex still allows one
+                    // instance.
+                }
 
                 bool hasHandle = false;
                 try
@@ -64,7 +72,7 @@ namespace RMBrowseTool
                     {
                         mutex.ReleaseMutex();
                     }
-                    m_manager.Dispose();
+                    m_manager?.Dispose();
                 }
             }
         }

@@ -31,6 +31,17 @@ namespace RMBrowseTool
         public int BlockSize { get; set; } = 512;
 
         /// <summary>
+        /// Operation codes of request packets
+        /// </summary>
+        public static class Opecode
+        {
+            /// <summary>
+            /// Read request
+            /// </summary>
+            public const int RRQ = 1;
+        }
+
+        /// <summary>
         /// Constructor
         /// </summary>
         /// <param name="bytes">Request packet recived from client</param>

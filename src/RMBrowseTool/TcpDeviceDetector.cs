@@ -213,14 +213,14 @@ namespace RMBrowseTool
 
         private void NotifyDetectDevice()
         {
-            // Keyed by serial number. Only entries whose Status is exactly Valid are reported.
+            // Keyed by serial number. Only entries whose Status is exactly None are reported.
             Dictionary<string, DeviceInfo> deviceList = new Dictionary<string, DeviceInfo>();
 
             for (int i = 0; i < m_detectedDeviceList.Count; i++)
             {
                 var info = m_detectedDeviceList[i];
 
-                if (info.Status != DeviceInfo.DeviceStatus.Valid)
+                if (info.Status != DeviceInfo.DeviceStatus.None)
                 {
                     continue;
                 }
