@@ -286,7 +286,10 @@ namespace RMBrowseTool {
         }
 
         private string GetRelativePath(string fullPath) {
-            if (fullPath.StartsWith(m_expandPath)) {
+            // Mono gives full paths with '/', so both sides are compared in the '\' form that
+            // the expand path is built with.
+            fullPath = fullPath.Replace('/', '\\');
+            if (fullPath.StartsWith(m_expandPath.Replace('/', '\\'))) {
                 // The +1 also drops the separator after the expand path, e.g.
                 // "<expand>\Firmware\x.bin" gives "Firmware\x.bin".
                 return fullPath.Remove(0, m_expandPath.Length + 1);
