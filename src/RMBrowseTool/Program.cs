@@ -36,8 +36,8 @@ namespace RMBrowseTool
                 }
                 catch (PlatformNotSupportedException)
                 {
-                    // This platform has no mutex access control; the mutex still allows one
-                    // instance.
+                    // This platform has no mutex access control; the start goes on with the
+                    // mutex as it is.
                 }
 
                 bool hasHandle = false;
