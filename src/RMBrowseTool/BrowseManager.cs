@@ -307,7 +307,12 @@ namespace RMBrowseTool {
         /// ブラウザ起動
         /// </summary>
         public void OpenBrowser(string ipAddress) {
-            Process.Start("http://" + ipAddress);
+            try {
+                Process.Start("http://" + ipAddress);
+            } catch (System.ComponentModel.Win32Exception) {
+                // Mono cannot open an address by itself; xdg-open opens it there.
+                Process.Start("xdg-open", "http://" + ipAddress);
+            }
         }
         /// <summary>
         /// Identify送信

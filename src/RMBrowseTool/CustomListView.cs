@@ -48,6 +48,8 @@ namespace RMBrowseTool {
                     case UpdateStatus.Success:
                         retStr = "Success";
                         break;
+                    // A VXL1 update that also sent the Dante file ends with Sending_DANTE.
+                    case UpdateStatus.Sending_DANTE:
                     case UpdateStatus.SendFinish:
                         retStr = "Firmware sent";
                         break;

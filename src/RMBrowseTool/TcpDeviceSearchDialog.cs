@@ -15,6 +15,7 @@ namespace RMBrowseTool
     {
         private IBrowseManager m_manager;
 
+        private const int WM_CLOSE = 0x0010;
         private const string InvalidRangeMessage = "Enter a start and an end IPv4 address, the start not after the end.";
 
         public TcpDeviceSearchDialog(IBrowseManager manager)
@@ -65,6 +66,19 @@ namespace RMBrowseTool
                 Enabled = false;
                 m_manager.StartDetectDevice(start, end);
             }
+        }
+
+        /// <summary>
+        /// The progress dialog closes this one while it is still disabled, and Mono drops the
+        /// close of a disabled form, so a close enables it first.
+        /// </summary>
+        protected override void WndProc(ref Message m)
+        {
+            if (m.Msg == WM_CLOSE && !Enabled)
+            {
+                Enabled = true;
+            }
+            base.WndProc(ref m);
         }
 
         /// <summary>
