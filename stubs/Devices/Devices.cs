@@ -237,14 +237,15 @@ namespace RMDevices
                 while ((line = reader.ReadLine()) != null)
                 {
                     string[] words = line.Split(' ');
+                    string info = words[0] == "devinfo" && words.Length == 2 ? DevInfo(dev, words[1]) : null;
                     string reply = "ERROR unknown command";
                     if (line == "scpmode encoding utf8")
                     {
                         reply = "OK " + line;
                     }
-                    else if (words[0] == "devinfo" && words.Length == 2 && DevInfo(dev, words[1]) != null)
+                    else if (info != null)
                     {
-                        reply = string.Format("OK {0} \"{1}\"", line, DevInfo(dev, words[1]));
+                        reply = string.Format("OK {0} \"{1}\"", line, info);
                     }
                     else if (words[0] == "identify" && words.Length == 2)
                     {
@@ -623,7 +624,7 @@ namespace RMDevices
                     }
                     else if (command == "SITE" && arg == allowed.LastOrDefault())
                     {
-                        reply = Apply(dev, files);
+                        reply = Apply(dev, allowed, files);
                     }
                     else if (command == "QUIT")
                     {
@@ -674,9 +675,8 @@ namespace RMDevices
             }
         }
 
-        private static string Apply(Device dev, Dictionary<string, byte[]> files)
+        private static string Apply(Device dev, string[] allowed, Dictionary<string, byte[]> files)
         {
-            string[] allowed = FtpFiles(dev);
             byte[] main;
             if (!files.TryGetValue(allowed[0], out main))
             {
