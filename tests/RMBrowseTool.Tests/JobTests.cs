@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
+using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
 using Xunit;
@@ -21,12 +22,20 @@ namespace RMBrowseTool.Tests
         {
             Run(() =>
             {
-                Start();
+                string[][] rows = null;
+                Ui.When(() => Ui.Open<NetworkDialog>() != null, () => PickTestNetwork(Ui.Open<NetworkDialog>()));
+                Ui.When(() => (m_form = Ui.Open<MainForm>()) != null && Rows.Count == 6, () =>
+                {
+                    rows = Rows.Cast<ListViewItem>().OrderBy(r => r.Text)
+                        .Select(r => r.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text).ToArray()).ToArray();
+                    m_form.Close();
+                }, 15);
 
-                Assert.Equal(new[] { "CTL-BN1", "RM-CG", "RM-TT", "RM-WAP", "VXC2P", "VXL1-16P" }, Rows.Cast<ListViewItem>().Select(r => r.Text).OrderBy(m => m));
-                Assert.Equal(new[] { "RM-CG", "Ceiling Mic", "V1.3.0", "10.77.0.11", "00:A0:DE:77:00:11", "255.255.255.0", "1" },
-                    Row("10.77.0.11").SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text));
-                Assert.Equal("0", Row("10.77.0.12").SubItems[6].Text);
+                typeof(MainForm).Assembly.GetType("RMBrowseTool.Program").GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+
+                Assert.Equal(new[] { "CTL-BN1", "RM-CG", "RM-TT", "RM-WAP", "VXC2P", "VXL1-16P" }, rows.Select(r => r[0]));
+                Assert.Equal(new[] { "RM-CG", "Ceiling Mic", "V1.3.0", "10.77.0.11", "00:A0:DE:77:00:11", "255.255.255.0", "1" }, rows[1]);
+                Assert.Equal("0", rows[2][6]);
             });
         }
 

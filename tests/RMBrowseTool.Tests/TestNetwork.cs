@@ -137,7 +137,7 @@ namespace RMBrowseTool.Tests
 
         /// <summary>
         /// Runs the action from the message loop, also inside a modal dialog, once the condition
-        /// holds. After the given seconds it records a failure and cancels the open dialogs.
+        /// holds. After the given seconds it records a failure and closes the open forms.
         /// </summary>
         public static void When(Func<bool> condition, Action action, int seconds = 30)
         {
@@ -161,9 +161,16 @@ namespace RMBrowseTool.Tests
                 catch (Exception error)
                 {
                     s_errors.Add(error);
-                    foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                    foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
                     {
-                        form.DialogResult = DialogResult.Cancel;
+                        if (form.Modal)
+                        {
+                            form.DialogResult = DialogResult.Cancel;
+                        }
+                        else
+                        {
+                            form.Close();
+                        }
                     }
                 }
             };
