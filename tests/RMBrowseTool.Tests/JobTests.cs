@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Reflection;
-using System.Text;
 using System.Windows.Forms;
 using Xunit;
 
