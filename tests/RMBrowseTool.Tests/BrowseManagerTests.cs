@@ -5,13 +5,11 @@ namespace RMBrowseTool.Tests
 {
     public class BrowseManagerTests
     {
-        private const string Header = "IP Address,Model,Label,Version,MAC Address,Password";
-
         [Fact]
         public void LoadTakesAddressesAndPasswordsAndSkipsShortOrBadRows()
         {
             string file = Path.GetTempFileName();
-            File.WriteAllText(file, Header + "\r\n" +
+            File.WriteAllText(file, ProgramSession.Header + "\r\n" +
                 "10.77.0.17,,,,,secret\r\n" +
                 "10.77.0.18,RM-TT\r\n" +
                 "not-an-address,RM-CG,a,b,c,d\r\n");

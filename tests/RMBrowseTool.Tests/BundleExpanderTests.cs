@@ -13,7 +13,7 @@ namespace RMBrowseTool.Tests
     /// </summary>
     public class BundleExpanderTests : IDisposable
     {
-        private readonly string m_work = Path.Combine(Path.GetTempPath(), "rmbt-" + Guid.NewGuid().ToString("N"));
+        private readonly string m_work = ProgramSession.NewFolder();
 
         public BundleExpanderTests()
         {

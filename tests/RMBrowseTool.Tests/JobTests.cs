@@ -228,9 +228,7 @@ namespace RMBrowseTool.Tests
             {
                 Start();
                 SearchFile("10.77.0.17,,,,,rmpass");
-                string work = Path.Combine(Path.GetTempPath(), "rmbt-" + Guid.NewGuid().ToString("N"));
-
-                string message = Update(NestedBundle(work), out string[] statuses);
+                string message = Update(NestedBundle(), out string[] statuses);
 
                 Assert.Contains("Firmware update completed.", message);
                 Assert.Equal(new[] { "CTL-BN1 Firmware sent", "RM-CG Success", "RM-CR Success", "RM-WAP Firmware sent",

@@ -20,12 +20,20 @@ namespace RMBrowseTool.Tests
 
         protected ProgramSession()
         {
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "rmbt-" + Guid.NewGuid().ToString("N")));
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", NewFolder());
         }
 
         public void Dispose()
         {
             m_manager.Dispose();
+        }
+
+        /// <summary>
+        /// A temporary folder path of its own for one test.
+        /// </summary>
+        internal static string NewFolder()
+        {
+            return Path.Combine(Path.GetTempPath(), "rmbt-" + Guid.NewGuid().ToString("N"));
         }
 
         /// <summary>
@@ -129,8 +137,9 @@ namespace RMBrowseTool.Tests
         /// <summary>
         /// A nested bundle: a Firmware folder with a .bundle for each updatable model here.
         /// </summary>
-        internal static string NestedBundle(string work)
+        internal static string NestedBundle()
         {
+            string work = NewFolder();
             foreach (var (name, model, version) in new[] { ("rm-cg", "rm-cg", "V1.4.0"), ("rm-cr", "rm-cr", "V1.6.0"),
                 ("vxc2p", "vxc2p", "1.2.0"), ("ctl-bn1", "ctl-bn1", "1.1.0"), ("vxl1", "vxl1-16p", "2.5.1") })
             {

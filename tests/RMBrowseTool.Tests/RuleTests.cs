@@ -62,7 +62,7 @@ namespace RMBrowseTool.Tests
         [Fact]
         public void ATftpRequestForAFileNotOfferedGetsNoFile()
         {
-            string work = Path.Combine(Path.GetTempPath(), "rmbt-" + Guid.NewGuid().ToString("N"));
+            string work = NewFolder();
             BundleExpanderTests.Write(Path.Combine(work, "rm-cg/model.json"), "{\"model\": \"rm-cg\", \"version\": \"V1.4.0\"}");
             BundleExpanderTests.Run("tar", "-czf RM-CG_v140.tar.gz rm-cg", work);
             File.Copy(Path.Combine(work, "RM-CG_v140.tar.gz"), Path.Combine(work, "other.tar.gz"));
@@ -103,9 +103,7 @@ namespace RMBrowseTool.Tests
                     TestNetwork.Up("10.77.0.11,ysdp scp,Ralleria,RM-CG,Ceiling Mic,V1.3.0,S0100011,00:A0:DE:77:00:11,,1,failed",
                         "10.77.0.12,ysdp scp,Ralleria,RM-CG,Second Mic,V1.3.0,S0100012,00:A0:DE:77:00:12,,1,skipped");
                     Start(2);
-                    string work = Path.Combine(Path.GetTempPath(), "rmbt-" + Guid.NewGuid().ToString("N"));
-
-                    string message = Update(NestedBundle(work), out string[] statuses);
+                    string message = Update(NestedBundle(), out string[] statuses);
 
                     Assert.Equal(new[] { "RM-CG Failed", "RM-CG Skip" }, statuses);
                     Assert.Contains("Firmware update failed on some devices.", message);
