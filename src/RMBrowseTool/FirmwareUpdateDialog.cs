@@ -10,8 +10,6 @@ namespace RMBrowseTool
     /// </summary>
     public partial class FirmwareUpdateDialog : Form
     {
-        private delegate void CompleteUpdateDelegate();
-
         private IBrowseManager m_manager;
         private UpdateManager m_updateManager;
 
@@ -134,7 +132,7 @@ namespace RMBrowseTool
             // Posted, so the thread that finished the last device does not wait for the message.
             if (InvokeRequired)
             {
-                BeginInvoke(new CompleteUpdateDelegate(CompleteUpdate));
+                BeginInvoke(new UpdateManager.CompleteUpdate(CompleteUpdate));
                 return;
             }
             m_buttonBrowse.Enabled = true;

@@ -512,6 +512,9 @@ namespace RMBrowseTool {
 		/// 終了メニューが押下されました。
 		/// </summary>
 		private void ToolStripMenuItemExit_Click(object sender, EventArgs e) {
+			// Under Mono Application.Exit does not raise FormClosed, so the form is closed first
+			// to end the running tools as Close does.
+			Close();
 			System.Windows.Forms.Application.Exit();
 		}
 

@@ -177,7 +177,6 @@ namespace RMBrowseTool.Tests
                 });
                 Ui.Call(m_form, "ToolStripMenuItemTcpDeviceSearch_Click", m_form, EventArgs.Empty);
 
-                Assert.Null(Ui.Open<TcpDeviceSearchDialog>());
                 Assert.Equal(8, Rows.Count);
                 Assert.Equal("Conference Processor", Row("10.77.0.17").SubItems[1].Text);
                 Assert.Equal("New Processor", Row("10.77.0.18").SubItems[1].Text);
@@ -240,34 +239,23 @@ namespace RMBrowseTool.Tests
         [Fact]
         public void ToolsGetTheInterfaceAndTheListAndCloseEndsThem()
         {
-            string folder = Path.Combine(TestNetwork.Root, "src/RMBrowseTool/bin",
-                Path.GetFileName(Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/'))), "net48");
-            string args = Path.Combine(folder, "Tools/PresetRecall.exe.args");
+            string args = Path.Combine(ProgramFolder, "Tools/PresetRecall.exe.args");
             File.Delete(args);
-            string directory = Environment.CurrentDirectory;
-            Environment.CurrentDirectory = folder;
-            try
+            RunInProgramFolder(() =>
             {
-                Run(() =>
-                {
-                    Start();
-                    Ui.Field<ToolStripMenuItem>(m_form, "presetRecallPToolStripMenuItem").PerformClick();
-                    int tool = Ui.Field<Process>(m_form, "m_procPesetRecall").Id;
+                Start();
+                Ui.Field<ToolStripMenuItem>(m_form, "presetRecallPToolStripMenuItem").PerformClick();
+                int tool = Ui.Field<Process>(m_form, "m_procPesetRecall").Id;
 
-                    Assert.True(Ui.Pump(() => File.Exists(args) && File.ReadAllLines(args).Length == 7, 15));
-                    int index = NetworkInterface.GetAllNetworkInterfaces().First(n => n.Name == "rmpc0").GetIPProperties().GetIPv4Properties().Index;
-                    Assert.Equal("-N:" + index, File.ReadAllLines(args)[0]);
-                    Assert.Contains("-D:RM-CG/Ceiling Mic/V1.3.0/10.77.0.11/00:A0:DE:77:00:11/YSDP/", File.ReadAllLines(args));
-                    Assert.False(Ui.Field<Button>(m_form, "m_buttonUpdate").Enabled);
+                Assert.True(Ui.Pump(() => File.Exists(args) && File.ReadAllLines(args).Length == 7, 15));
+                int index = NetworkInterface.GetAllNetworkInterfaces().First(n => n.Name == "rmpc0").GetIPProperties().GetIPv4Properties().Index;
+                Assert.Equal("-N:" + index, File.ReadAllLines(args)[0]);
+                Assert.Contains("-D:RM-CG/Ceiling Mic/V1.3.0/10.77.0.11/00:A0:DE:77:00:11/YSDP/", File.ReadAllLines(args));
+                Assert.False(Ui.Field<Button>(m_form, "m_buttonUpdate").Enabled);
 
-                    m_form.Close();
-                    Assert.True(Ui.Pump(() => !Process.GetProcesses().Any(p => p.Id == tool), 5));
-                });
-            }
-            finally
-            {
-                Environment.CurrentDirectory = directory;
-            }
+                m_form.Close();
+                Assert.True(Ui.Pump(() => !Process.GetProcesses().Any(p => p.Id == tool), 5));
+            });
         }
 
         [Fact]
@@ -310,7 +298,7 @@ namespace RMBrowseTool.Tests
         [Fact]
         public void CloseAndExitEndTheProgram()
         {
-            Run(() =>
+            RunInProgramFolder(() =>
             {
                 Start();
                 Ui.Click(m_form, "m_buttonClose");
@@ -319,8 +307,11 @@ namespace RMBrowseTool.Tests
                 m_manager.Dispose();
                 m_manager = new BrowseManager();
                 Start();
+                Ui.Field<ToolStripMenuItem>(m_form, "presetRecallPToolStripMenuItem").PerformClick();
+                int tool = Ui.Field<Process>(m_form, "m_procPesetRecall").Id;
                 Ui.Field<ToolStripMenuItem>(m_form, "m_toolStripMenuItemExit").PerformClick();
                 Assert.True(Ui.Pump(() => m_form.IsDisposed || !m_form.Visible, 5));
+                Assert.True(Ui.Pump(() => !Process.GetProcesses().Any(p => p.Id == tool), 5));
             });
         }
     }

@@ -54,6 +54,33 @@ namespace RMBrowseTool.Tests
             });
         }
 
+        /// <summary>
+        /// Runs the test body as Run does, with the program's build folder as the working
+        /// directory, where the Tools menu finds its tools.
+        /// </summary>
+        internal void RunInProgramFolder(Action body)
+        {
+            string directory = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = ProgramFolder;
+            try
+            {
+                Run(body);
+            }
+            finally
+            {
+                Environment.CurrentDirectory = directory;
+            }
+        }
+
+        internal static string ProgramFolder
+        {
+            get
+            {
+                return Path.Combine(TestNetwork.Root, "src/RMBrowseTool/bin",
+                    Path.GetFileName(Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/'))), "net48");
+            }
+        }
+
         internal ListView.ListViewItemCollection Rows
         {
             get { return Ui.Field<ListView>(m_form, "m_listViewDeviceInfo").Items; }
