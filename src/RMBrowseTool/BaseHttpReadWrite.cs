@@ -319,6 +319,11 @@ namespace RMBrowseTool
                 }
 
                 int response_bytes = t.Result;
+                // The server closed the connection before the whole reply arrived.
+                if (response_bytes == 0)
+                {
+                    return "";
+                }
                 response_data += Encoding.UTF8.GetString(response_Bytes, 0, response_bytes);
                 receive_fin = CheckContentLength(response_data);
 
@@ -377,7 +382,8 @@ namespace RMBrowseTool
                 return true;
             }
 
-            if (SplitBody(response).Length < length)
+            // Content-Length counts bytes, not characters.
+            if (Encoding.UTF8.GetByteCount(SplitBody(response)) < length)
             {
                 return false;
             }

@@ -401,8 +401,8 @@ namespace RMBrowseTool {
                 // The text is split on both \r and \n, so CRLF files produce empty lines between
                 // rows; those lines fail the six-field check and are skipped. Row 0 is the header.
                 string[] lines = File.ReadAllText(file).Split('\n', '\r');
-                // Load replaces the whole password and search list, even if the file later turns
-                // out to be unreadable. The method returns true whenever the file exists.
+                // Load replaces the whole password and search list once the file is read. A file
+                // that cannot be read gives false.
                 m_passwordDic.Clear();
                 // 読み込み
                 for (int i = 1; i < lines.Count(); i++) {
@@ -424,30 +424,34 @@ namespace RMBrowseTool {
                     }
                 }
             } catch {
+                return false;
             }
             return true;
         }
 
-        public void SaveDeviceListFile(string file) {
+        public bool SaveDeviceListFile(string file) {
             // 保存
             try {
-                StreamWriter writer = File.CreateText(file);
-                writer.WriteLine("IP Address,Model,Label,Version,MAC Address,Password");
-                foreach (var dev in m_devInfoList) {
-                    DeviceInfo info = dev.Value;
-                    // The Password column is written empty, so a saved file reloads its IPs with
-                    // blank passwords.
-                    string devStatus = string.Format("{0},{1},{2},{3},{4},",
-                        info.IPAddress,
-                        info.ModelName,
-                        info.Label,
-                        info.FirmVer,
-                        info.MacAddress);
-                    writer.WriteLine(devStatus);
+                // The writer is closed on every path, a failed write included.
+                using (StreamWriter writer = File.CreateText(file)) {
+                    writer.WriteLine("IP Address,Model,Label,Version,MAC Address,Password");
+                    foreach (var dev in m_devInfoList) {
+                        DeviceInfo info = dev.Value;
+                        // The Password column is written empty, so a saved file reloads its IPs with
+                        // blank passwords.
+                        string devStatus = string.Format("{0},{1},{2},{3},{4},",
+                            info.IPAddress,
+                            info.ModelName,
+                            info.Label,
+                            info.FirmVer,
+                            info.MacAddress);
+                        writer.WriteLine(devStatus);
+                    }
                 }
-                writer.Close();
             } catch {
+                return false;
             }
+            return true;
         }
 
         /// <summary>

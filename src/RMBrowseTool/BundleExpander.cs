@@ -31,9 +31,8 @@ namespace RMBrowseTool {
         {
             m_fileName = fileName;
             string basePath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            // A timestamped subfolder keeps each expansion separate, but two bundles opened in the
-            // same second share a folder.
-            m_expandPath = basePath + EXPAND_PATH + DateTime.Now.ToString("yyyyMMddHHmmss");
+            // A timestamped subfolder, to the millisecond, keeps each expansion separate.
+            m_expandPath = basePath + EXPAND_PATH + DateTime.Now.ToString("yyyyMMddHHmmssfff");
             
             Expand();
         }
@@ -104,8 +103,8 @@ namespace RMBrowseTool {
                 p.StartInfo.WorkingDirectory = m_expandPath;
                 try {
                     p.Start();
-                    // stdout is redirected but never read, so very verbose -v output could fill
-                    // the pipe buffer before tar exits.
+                    // The -v listing is read to its end, so it cannot fill the pipe and stop tar.
+                    p.StandardOutput.ReadToEnd();
                     p.WaitForExit();
                 } catch {
                 }
@@ -151,6 +150,7 @@ namespace RMBrowseTool {
                 p.StartInfo.WorkingDirectory = expandPath;
                 try {
                     p.Start();
+                    p.StandardOutput.ReadToEnd();
                     p.WaitForExit();
                 } catch {
                 }
@@ -187,10 +187,17 @@ namespace RMBrowseTool {
                     const string targetPath = @"\model.json";
                     if (reader.FileExists(targetPath))
                     {
-                        var stream = reader.OpenFile(targetPath, FileMode.Open);
-                        var buf = new byte[stream.Length];
-                        // A single Read call is assumed to fill the buffer.
-                        stream.Read(buf, 0, buf.Length);
+                        byte[] buf;
+                        using (var stream = reader.OpenFile(targetPath, FileMode.Open))
+                        {
+                            buf = new byte[stream.Length];
+                            // A Read may return fewer bytes than asked for, so it is repeated.
+                            int read = 0, count;
+                            while (read < buf.Length && (count = stream.Read(buf, read, buf.Length - read)) > 0)
+                            {
+                                read += count;
+                            }
+                        }
 
                         // .bundleという付属子は不要なために設定
                         Directory.CreateDirectory(expandPath + @"\rm-wap");

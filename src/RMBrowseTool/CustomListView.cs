@@ -78,8 +78,12 @@ namespace RMBrowseTool {
             m_blinkText = ! m_blinkText;
             if (this.InvokeRequired){
                 // Painting has to happen on the UI thread; Invoke blocks the timer thread until
-                // the repaint finishes.
-                this.Invoke(new BlinkDelegate(UpdateBlink));
+                // the repaint finishes. A tick that comes while the handle is destroyed, as the
+                // form closes, has nothing left to paint.
+                try {
+                    this.Invoke(new BlinkDelegate(UpdateBlink));
+                } catch (InvalidOperationException) {
+                }
                 return;
             }
             UpdateBlink();
@@ -118,12 +122,13 @@ namespace RMBrowseTool {
                 string model = e.Item.Text;
                 string firmVer = e.Item.SubItems[2].Text;
                 if (BrowseManager.HasWebUI(model, firmVer)) {
-                    // The image is loaded from the embedded resource on every paint and is never
-                    // disposed.
-                    Bitmap imgBitmap = new Bitmap(this.GetType(), "WebUI.png");
-                    int imgLeft = e.Bounds.X + (e.Bounds.Width - imgBitmap.Width) / 2;
-                    int imgTop = e.Bounds.Y;
-                    e.Graphics.DrawImage(imgBitmap, imgLeft, imgTop);
+                    // The image is loaded from the embedded resource on every paint and disposed
+                    // after it.
+                    using (Bitmap imgBitmap = new Bitmap(this.GetType(), "WebUI.png")) {
+                        int imgLeft = e.Bounds.X + (e.Bounds.Width - imgBitmap.Width) / 2;
+                        int imgTop = e.Bounds.Y;
+                        e.Graphics.DrawImage(imgBitmap, imgLeft, imgTop);
+                    }
                 }
             } else {
                 e.DrawDefault = true;
@@ -182,13 +187,14 @@ namespace RMBrowseTool {
             if (disposing) {
                 if (m_blinkTimer != null) {
                     // The timer is stopped before disposal so no callback fires on a disposed
-                    // control. The base Dispose is not called.
+                    // control.
                     m_blinkTimer.Change(-1, -1);
                     m_blinkTimer.Dispose();
                     m_blinkTimer = null;
                 }
             }
             m_disposed = true;
+            base.Dispose(disposing);
         }
     }
 }

@@ -6,6 +6,7 @@ using System.Collections.Concurrent;
 using System.Threading;
 using System.Timers;
 using System.Linq;
+using System.Runtime.CompilerServices;
 
 namespace RMBrowseTool
 {
@@ -35,11 +36,13 @@ namespace RMBrowseTool
         /// </summary>
         private const int DetectCancelTime = 5000;
 
+
         /// <summary>
         /// Keyed by serial number. Slot 0 holds the first RM-CR response for that serial and slot 1
         /// the latest later one.
         /// </summary>
         private Dictionary<string, DeviceInfo[]> m_rmcrDic = new Dictionary<string, DeviceInfo[]>();
+        // The worker, the delay timers and SendRequest use m_rmcrDic, so each locks it.
 
         internal event DetectedDeviceEventHandler DetectedDevice = null;
         internal delegate void DetectedDeviceEventHandler(DeviceInfo info);
@@ -86,9 +89,12 @@ namespace RMBrowseTool
         /// </summary>
         public void ProcReceivedData()
         {
+            // This round's token: a SendRequest made while the round ends gives the next round
+            // a token of its own.
+            CancellationToken token = m_cancellationToken.Token;
             while (true)
             {
-                if (m_cancellationToken.IsCancellationRequested)
+                if (token.IsCancellationRequested)
                 {
                     break;
                 }
@@ -138,8 +144,11 @@ namespace RMBrowseTool
 
                                             // The PC address is the local address the UDP socket
                                             // is bound to, which is the ip passed to SendRequest.
-                                            IPEndPoint pcEnd = m_udpClient.Client.LocalEndPoint as IPEndPoint;
-                                            info.PCAddress = pcEnd.Address.ToString();
+                                            lock (this)
+                                            {
+                                                IPEndPoint pcEnd = m_udpClient.Client.LocalEndPoint as IPEndPoint;
+                                                info.PCAddress = pcEnd.Address.ToString();
+                                            }
 
                                             // RM-CR check
                                             if (info.ModelName.StartsWith("RM-CR", StringComparison.CurrentCultureIgnoreCase))
@@ -204,8 +213,11 @@ namespace RMBrowseTool
         /// <summary>
         /// The socket, worker thread and cancel timer are created on the first call and reused
         /// while the timer runs. ip must be a local address on the adapter to broadcast from, and
-        /// sub is its mask. If the bind fails, nothing is sent.
+        /// sub is its mask. If the bind fails, nothing is sent. It holds this object's lock, as the
+        /// cancel timer handler does while it changes the round and the worker while it reads the
+        /// socket.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void SendRequest(IPAddress ip, IPAddress sub)
         {
             // Restarting the running timer extends the detection window to a full DetectCancelTime
@@ -219,10 +231,14 @@ namespace RMBrowseTool
             // UdpClient
             try
             {
-                if (m_udpClient == null)
+                // A request for another adapter needs a socket bound to that adapter's address;
+                // the old socket is closed once the new one is bound.
+                if (m_udpClient == null || !ip.Equals((m_udpClient.Client.LocalEndPoint as IPEndPoint).Address))
                 {
                     IPEndPoint localEP = new IPEndPoint(ip, PortNumber);
-                    m_udpClient = new UdpClient(localEP);
+                    UdpClient udpClient = new UdpClient(localEP);
+                    m_udpClient?.Close();
+                    m_udpClient = udpClient;
                     m_udpClient.EnableBroadcast = true;
                     m_udpClient.BeginReceive(Received, null);
                     m_udpClient.MulticastLoopback = false;
@@ -235,7 +251,10 @@ namespace RMBrowseTool
 
             // Cleared before each broadcast so an RM-CR response from an earlier round can't be
             // paired with one from this round.
-            m_rmcrDic.Clear();
+            lock (m_rmcrDic)
+            {
+                m_rmcrDic.Clear();
+            }
 
             IPAddress broadcast = GetDirectedBroadcastAddress(ip, sub);
             if ( broadcast == null )
@@ -262,10 +281,12 @@ namespace RMBrowseTool
                 m_detectCancelTimer.Start();
 
                 // The timer handler disposes and nulls these, so the next SendRequest after a
-                // finished round builds new ones.
-                if (m_cancellationToken == null)
+                // finished round builds new ones. A token already cancelled belongs to a round
+                // whose worker is still finishing: this request gets a new token and worker.
+                if (m_cancellationToken == null || m_cancellationToken.IsCancellationRequested)
                 {
                     m_cancellationToken = new CancellationTokenSource();
+                    m_thread = null;
                 }
 
                 if (m_thread == null)
@@ -284,22 +305,43 @@ namespace RMBrowseTool
         /// <summary>
         /// Ends a detection round: cancel the worker, wait for it (including a device query in
         /// progress), then close the socket. Everything is nulled so the next SendRequest starts
-        /// fresh.
+        /// fresh. A SendRequest made after the timer fired restarts it, and the round goes on; one
+        /// made during the wait starts a new round on the same socket, which is then kept.
         /// </summary>
         private void DetectCancelTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            m_detectCancelTimer.Stop();
+            CancellationTokenSource token;
+            Thread thread;
+            lock (this)
+            {
+                if (m_detectCancelTimer.Enabled)
+                {
+                    return;
+                }
+                m_detectCancelTimer.Stop();
 
-            m_cancellationToken.Cancel();
-            m_thread.Join();
+                token = m_cancellationToken;
+                thread = m_thread;
+                token.Cancel();
+            }
+            // Joined outside the lock: the worker may be waiting on the UI thread, which may be
+            // waiting in SendRequest.
+            thread.Join();
 
-            m_cancellationToken.Dispose();
-            m_cancellationToken = null;
+            lock (this)
+            {
+                token.Dispose();
+                if (m_cancellationToken != token)
+                {
+                    return;
+                }
+                m_cancellationToken = null;
 
-            m_thread = null;
+                m_thread = null;
 
-            m_udpClient?.Close();
-            m_udpClient = null;
+                m_udpClient?.Close();
+                m_udpClient = null;
+            }
         }
 
         private IPAddress GetDirectedBroadcastAddress(IPAddress ip, IPAddress sub)
@@ -330,7 +372,7 @@ namespace RMBrowseTool
         }
 
         /// <summary>
-        /// The socket is closed and the token cancelled before the worker is joined.
+        /// The token is cancelled and the worker joined before the socket it reads is closed.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
@@ -342,20 +384,24 @@ namespace RMBrowseTool
             if (disposing)
             {
                 // managed
-                if (m_udpClient != null)
-                {
-                    m_udpClient.Close();
-                }
-
                 if (m_cancellationToken != null)
                 {
                     m_cancellationToken.Cancel();
-                    m_cancellationToken.Dispose();
                 }
 
                 if (m_thread != null)
                 {
                     m_thread.Join();
+                }
+
+                if (m_cancellationToken != null)
+                {
+                    m_cancellationToken.Dispose();
+                }
+
+                if (m_udpClient != null)
+                {
+                    m_udpClient.Close();
                 }
 
                 if (m_detectCancelTimer != null)
@@ -376,30 +422,42 @@ namespace RMBrowseTool
         /// <summary>
         /// The first response for a serial is stored and starts a one-second DetectDelayTimer. When
         /// another response with that serial arrives, the one with the lower MAC address is raised.
-        /// A third response overwrites slot 1 and is compared again.
+        /// A third response overwrites slot 1 and is compared again. A repeated response from the
+        /// first device is not a second device: the delay timer reports it.
         /// </summary>
         private void CheckRMCRDevice(DeviceInfo info)
         {
-            if (m_rmcrDic.ContainsKey(info.SerialNo))
+            DeviceInfo detectInfo = null;
+            lock (m_rmcrDic)
             {
-                DeviceInfo[] devInfos = m_rmcrDic[info.SerialNo];
-                devInfos[1] = info;
-
-                DeviceInfo detectInfo = CompareMacAddress(devInfos[0], devInfos[1]);
-                if ( detectInfo != null )
+                if (m_rmcrDic.ContainsKey(info.SerialNo))
                 {
-                    DetectedDevice?.Invoke(detectInfo);
+                    DeviceInfo[] devInfos = m_rmcrDic[info.SerialNo];
+                    if (devInfos[0].MacAddress == info.MacAddress)
+                    {
+                        return;
+                    }
+                    devInfos[1] = info;
+
+                    detectInfo = CompareMacAddress(devInfos[0], devInfos[1]);
+                }
+                else
+                {
+                    DeviceInfo[] arr = new DeviceInfo[2];
+                    arr[0] = info;
+                    m_rmcrDic.Add(info.SerialNo, arr);
+
+                    // The timer is not stored here. DetectDelayTimerElapsed disposes it after it
+                    // fires.
+                    DetectDelayTimer t = new DetectDelayTimer(this, info.SerialNo);
                 }
             }
-            else
-            {
-                DeviceInfo[] arr = new DeviceInfo[2];
-                arr[0] = info;
-                m_rmcrDic.Add(info.SerialNo, arr);
 
-                // The timer is not stored here. DetectDelayTimerElapsed disposes it after it
-                // fires.
-                DetectDelayTimer t = new DetectDelayTimer(this, info.SerialNo);
+            // Raised outside the lock: the handler waits on the UI thread, which may be waiting
+            // for the lock in SendRequest.
+            if ( detectInfo != null )
+            {
+                DetectedDevice?.Invoke(detectInfo);
             }
         }
 
@@ -433,14 +491,23 @@ namespace RMBrowseTool
         // from DetectDelayTimer
         public void DetectDelayTimerElapsed(DetectDelayTimer timer, string serial)
         {
-            if (m_rmcrDic.ContainsKey(serial))
+            DeviceInfo detectInfo = null;
+            lock (m_rmcrDic)
             {
-                DeviceInfo[] devInfos = m_rmcrDic[serial];
-
-                if (devInfos[1] == null)
+                if (m_rmcrDic.ContainsKey(serial))
                 {
-                    DetectedDevice?.Invoke(devInfos[0]);
+                    DeviceInfo[] devInfos = m_rmcrDic[serial];
+
+                    if (devInfos[1] == null)
+                    {
+                        detectInfo = devInfos[0];
+                    }
                 }
+            }
+
+            if (detectInfo != null)
+            {
+                DetectedDevice?.Invoke(detectInfo);
             }
 
             timer.Dispose();

@@ -29,8 +29,8 @@ namespace RMBrowseTool
 
         /// <summary>
         /// Commands run in this fixed order. The UTF-8 mode request goes first so m_useUtf8 is
-        /// already set when the devinfo commands are sent. An exception ends the sequence without
-        /// setting m_error, and the getters then return empty strings for anything not read.
+        /// already set when the devinfo commands are sent. An exception, such as a refused
+        /// connection or a read timeout, ends the sequence and sets m_error.
         /// </summary>
         public void StartReceiveInfo()
         {
@@ -51,6 +51,7 @@ namespace RMBrowseTool
             }
             catch
             {
+                m_error = true;
             }
             finally
             {

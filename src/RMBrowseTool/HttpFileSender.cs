@@ -131,9 +131,10 @@ namespace RMBrowseTool
                     return;
                 }
 
+                // Without a password the device cannot be logged in to, so the update fails.
                 if ( m_password == "" )
                 {
-                    return;
+                    result = false;
                 }
 
                 if ( result )

@@ -109,7 +109,8 @@ namespace RMBrowseTool
         /// デバイスリストファイル保存
         /// </summary>
         /// <param name="file">デバイスリストファイル</param>
-        void SaveDeviceListFile(string file);
+        /// <returns>true:成功 false:失敗</returns>
+        bool SaveDeviceListFile(string file);
 
         /// <summary>
         /// 検索対象IPアドレスリスト取得

@@ -42,15 +42,14 @@ namespace RMBrowseTool
                 else if(theChar == ',' && !b_insideData)
                 {
                     b_insideKey = true;
-                    // A pair is stored only once per key and only with a non-empty value. A
-                    // skipped pair keeps its key and value, and later characters are appended to
-                    // them.
+                    // A pair is stored only once per key and only with a non-empty value. Every
+                    // pair, stored or skipped, ends here, so the next key starts empty.
                     if(!d_values.ContainsKey(key) && value != "")
                     {
                         d_values.Add(key, value);
-                        key = "";
-                        value = "";
                     }
+                    key = "";
+                    value = "";
                 }
                 else if (theChar == '[')
                     b_insideList = true;

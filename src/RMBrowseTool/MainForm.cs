@@ -84,6 +84,11 @@ namespace RMBrowseTool {
 		/// </summary>
 		private const string FilterCSV = "CSV File|*.csv";
 
+		/// <summary>
+		///	デバイスリストファイルを保存できなかったときのメッセージ
+		/// </summary>
+		private const string SaveErrorMessage = "The device file could not be saved.";
+
 		#endregion
 
 		#region コントロール
@@ -175,10 +180,11 @@ namespace RMBrowseTool {
 		/// デバイスの検出待ち時間が経過しました。
 		/// </summary>
 		private void DetectWaitTimer_Tick(object sender, EventArgs e) {
-			// The timer is stopped so it fires once per detection run.
+			// The timer is stopped so it fires once per detection run. A tool started meanwhile
+			// keeps the buttons disabled.
 			m_detectWaitTimer.Stop();
-			m_buttonRefresh.Enabled = true;
-			m_buttonNetwork.Enabled = true;
+			m_buttonRefresh.Enabled = IsRefreshButtonEnabled();
+			m_buttonNetwork.Enabled = IsRefreshButtonEnabled();
 		}
 
 		/// <summary>
@@ -299,6 +305,7 @@ namespace RMBrowseTool {
 			NetworkDialog dlg = new NetworkDialog();
 			dlg.SelectedNICName = m_browseManager.GetNetworkInterfaceName();
 			if( dlg.ShowDialog() != DialogResult.OK ) {
+				dlg.Dispose();
 				return;
 			}
 			m_browseManager.SetNetworkInterfaceName(dlg.SelectedNICName);
@@ -306,6 +313,7 @@ namespace RMBrowseTool {
 			// The mask is read after SetNetworkInterfaceName so devices found by the new detection
 			// fall back to the new interface's mask.
 			m_subnetMask = dlg.SubnetMask();
+			dlg.Dispose();
 
 			// デバイスの検出待ち時間
 			m_detectWaitTimer.Start();
@@ -380,10 +388,12 @@ namespace RMBrowseTool {
 			// empty and Refresh stays enabled.
 			NetworkDialog dlg = new NetworkDialog();
 			if( dlg.ShowDialog() != DialogResult.OK ) {
+				dlg.Dispose();
 				return;
 			}
 			m_subnetMask = dlg.SubnetMask();
 			m_browseManager.SetNetworkInterfaceName(dlg.SelectedNICName);
+			dlg.Dispose();
 
 			m_listViewDeviceInfo.Items.Clear();
 
@@ -580,7 +590,9 @@ namespace RMBrowseTool {
 			}
 			// 保存する
 			string savePath = saveFileDialog.FileName;
-			m_browseManager.SaveDeviceListFile(savePath);
+			if( !m_browseManager.SaveDeviceListFile(savePath) ) {
+				MessageBox.Show(this, SaveErrorMessage, Text);
+			}
 		}
 
 		/// <summary>
@@ -712,6 +724,7 @@ namespace RMBrowseTool {
 		private void OpenLegalDialog() {
 			var dlg = new LegalDialog();
 			dlg.ShowDialog();
+			dlg.Dispose();
 		}
 
 		#region ツールメニュー
@@ -749,7 +762,9 @@ namespace RMBrowseTool {
 				m_procPesetRecall.Exited += PesetRecallProcess_Exited;
 				m_procPesetRecall.Start();
 			} catch {
-				// 何もしない
+				// A tool that could not be started is not kept, so HasExited is never asked of it.
+				m_procPesetRecall.Dispose();
+				m_procPesetRecall = null;
 			}
 			UpdateRefreshButtonEnable();
 		}
@@ -788,7 +803,9 @@ namespace RMBrowseTool {
 				m_procRoomCombiner.Exited += RoomCombinerProcess_Exited;
 				m_procRoomCombiner.Start();
 			} catch {
-				// 何もしない
+				// A tool that could not be started is not kept, so HasExited is never asked of it.
+				m_procRoomCombiner.Dispose();
+				m_procRoomCombiner = null;
 			}
 			UpdateRefreshButtonEnable();
 		}
@@ -827,7 +844,9 @@ namespace RMBrowseTool {
 				m_procCTLBN1Setting.Exited += CTLBN1SettingProcess_Exited;
 				m_procCTLBN1Setting.Start();
 			} catch {
-				// 何もしない
+				// A tool that could not be started is not kept, so HasExited is never asked of it.
+				m_procCTLBN1Setting.Dispose();
+				m_procCTLBN1Setting = null;
 			}
 			UpdateRefreshButtonEnable();
 		}

@@ -322,12 +322,14 @@ namespace RMBrowseTool
                 {
                     return;
                 }
-                var ack = IsAckOK(m_currentBlockIndex, ackData);
+                // Index n goes out as block n + 1, so that is the number its ack carries.
+                var ack = IsAckOK(m_currentBlockIndex + 1, ackData);
                 if (ack == ACK_STATE.ACK_OK)
                 {
-                    // For example, a 2048-byte file with 512-byte blocks gives 2048 / 512 + 1 = 5.
+                    // For example, a 2048-byte file with 512-byte blocks gives 2048 / 512 + 1 = 5,
+                    // the number of the last (here empty) block.
                     var endOfBlock = (m_sendData.Length / m_blockSize) + 1;
-                    if (endOfBlock == m_currentBlockIndex)
+                    if (endOfBlock == m_currentBlockIndex + 1)
                     {
                         m_timer.Stop();
                         m_finished = true;
@@ -420,9 +422,9 @@ namespace RMBrowseTool
             byte[] index = BitConverter.GetBytes(m_currentBlockIndex + 1);
             Array.Reverse(index);
 
-            // The header is opcode bytes 0 and 3, then two bytes from the reversed block number.
-            // Data starts at offset 4.
-            byte[] header = { 0, 3, index[0], index[1] };
+            // The header is opcode bytes 0 and 3, then the low two bytes of the big-endian block
+            // number. Data starts at offset 4.
+            byte[] header = { 0, 3, index[2], index[3] };
             header.CopyTo(sendBytes, 0);
 
             m_udp.Send(sendBytes, length + 4);
@@ -537,7 +539,8 @@ namespace RMBrowseTool
         /// <param name="success">true:update success</param>
         private void UpdateCompleted(bool success)
         {
-            m_timer.Stop();
+            // m_timer exists only once the device's request came, and none exist after Dispose.
+            m_timer?.Stop();
             // A notice is ignored once m_updating is false, which every finish and error path
             // sets.
             if (m_updating == false)
@@ -545,7 +548,7 @@ namespace RMBrowseTool
                 return;
             }
 
-            m_respTimer.Stop();
+            m_respTimer?.Stop();
             // Each shutdown step is guarded separately, so one throwing close does not leave the
             // others running.
             try
@@ -589,7 +592,7 @@ namespace RMBrowseTool
             {
                 return;
             }
-            m_respTimer.Stop();
+            m_respTimer?.Stop();
             m_retry_count = 0;
 
         }

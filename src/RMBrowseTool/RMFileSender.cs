@@ -128,6 +128,8 @@ namespace RMBrowseTool
             }
 
             m_udp.Send(bytes, bytes.Length);
+            // Set here, so the timer also resends a lost option packet.
+            m_updating = true;
             m_timer.Start();
             try
             {
@@ -156,7 +158,8 @@ namespace RMBrowseTool
 
             m_updating = true;
 
-            byte[] bytes = CreateDataPacket(m_currentBlockIndex);
+            // Block 0 is the option packet, which the device acknowledges as block 0.
+            byte[] bytes = (m_currentBlockIndex == 0) ? CreateOptionAckPacket() : CreateDataPacket(m_currentBlockIndex);
             if (bytes == null)
             {
                 return false;
@@ -468,6 +471,7 @@ namespace RMBrowseTool
                 }
                 else
                 {
+                    m_error = true;
                     m_updateStatusChanged(m_ipAddress, UpdateStatus.Error, 0);
                 }
             }
@@ -480,19 +484,18 @@ namespace RMBrowseTool
 
         private void ElapsedUdpReadTimer(object sender, ElapsedEventArgs e)
         {
-            // m_updating is first set by SendData, so the option packet is never resent here; only
-            // data blocks are retried.
+            // m_updating is first set by SendStart, so the option packet is retried as the data
+            // blocks are.
             if (m_updating && !m_error)
             {
                 // Retry count: a tick that sees a changed index only records it, and each later
                 // unchanged tick resends. At 5000 ms per tick, the error comes 20 to 25 s after
-                // the last progress.
+                // the last progress, or at once when a resend fails.
                 if (m_currentBlockIndex == m_oldBlockIndex)
                 {
-                    if (m_retryCount < 3)
+                    if (m_retryCount < 3 && SendData())
                     {
                         m_retryCount++;
-                        SendData();
                     }
                     else
                     {

@@ -90,23 +90,25 @@ namespace RMBrowseTool
         private void ConnectCallbackIdentify(IAsyncResult ar)
         {
             // Dispose clears m_tcpClient, so a callback arriving afterwards returns here without
-            // reporting.
-            if (m_tcpClient == null)
+            // reporting. The client is taken once, so a Dispose during the callback cannot null it
+            // under the callback.
+            TcpClient client = m_tcpClient;
+            if (client == null)
             {
                 return;
             }
             // Success is judged by Connected rather than by calling EndConnect, so a failed
             // connect ends here without an exception.
-            if (m_tcpClient.Connected == false)
+            if (client.Connected == false)
             {
-                m_tcpClient.Dispose();
+                client.Dispose();
                 m_tcpClient = null;
                 return;
             }
             string cmdString = ar.AsyncState as string;
             try
             {
-                NetworkStream ns = m_tcpClient.GetStream();
+                NetworkStream ns = client.GetStream();
                 // If the device is silent for 5000 ms, Read throws IOException, and the catch
                 // below absorbs it.
                 ns.WriteTimeout = CommandTimeout;
@@ -124,7 +126,7 @@ namespace RMBrowseTool
             {
                 // This runs on both the success and failure paths, so the next command starts with
                 // a new client.
-                m_tcpClient.Close();
+                client.Close();
                 m_tcpClient = null;
             }
         }
@@ -169,13 +171,14 @@ namespace RMBrowseTool
         /// <param name="ar">Async status</param>
         private void ConnectCallbackUpdateRequest(IAsyncResult ar)
         {
-            if (m_tcpClient == null)
+            TcpClient client = m_tcpClient;
+            if (client == null)
             {
                 return;
             }
-            if (m_tcpClient.Connected == false)
+            if (client.Connected == false)
             {
-                m_tcpClient.Dispose();
+                client.Dispose();
                 m_tcpClient = null;
                 if (m_updateManager != null)
                 {
@@ -188,7 +191,7 @@ namespace RMBrowseTool
             string cmdString = ar.AsyncState as string;
             try
             {
-                NetworkStream ns = m_tcpClient.GetStream();
+                NetworkStream ns = client.GetStream();
                 ns.WriteTimeout = CommandTimeout;
                 ns.ReadTimeout = CommandTimeout;
 
@@ -203,9 +206,10 @@ namespace RMBrowseTool
 
                 if (ok)
                 {
-                    // A second read waits up to the read timeout for the start notice. Any line of
-                    // it that begins with NotifyUpdateStart counts as success.
-                    string notify = ReadNotify(ns);
+                    // The start notice may have come in the same read as the reply; otherwise a
+                    // second read waits up to the read timeout for it. Any line that begins with
+                    // NotifyUpdateStart counts as success.
+                    string notify = reply.IndexOf(NotifyUpdateStart, StringComparison.CurrentCultureIgnoreCase) >= 0 ? reply : ReadNotify(ns);
                     Console.WriteLine(notify);
                     string[] notify_lines = notify.Split('\n');
                     ok = false;
@@ -243,7 +247,7 @@ namespace RMBrowseTool
             }
             finally
             {
-                m_tcpClient.Close();
+                client.Close();
                 m_tcpClient = null;
             }
         }

@@ -303,14 +303,15 @@ namespace RMBrowseTool
             // dialog must then match it before any request is sent.
             if (info.Status.HasFlag(DeviceInfo.DeviceStatus.NeedValidate))
             {
-                InitialPasswordDialog initialPasswordDialog = new InitialPasswordDialog(info.Label, info.IPAddress);
-
-                if (initialPasswordDialog.ShowDialog() == DialogResult.Cancel)
+                using (InitialPasswordDialog initialPasswordDialog = new InitialPasswordDialog(info.Label, info.IPAddress))
                 {
-                    return;
-                }
+                    if (initialPasswordDialog.ShowDialog() == DialogResult.Cancel)
+                    {
+                        return;
+                    }
 
-                userPassword = initialPasswordDialog.GetPassword();
+                    userPassword = initialPasswordDialog.GetPassword();
+                }
             }
 
             LoginDialog loginDialog = new LoginDialog(info.Label, info.IPAddress);
@@ -370,6 +371,7 @@ namespace RMBrowseTool
                     loginDialog.SetVisibleErrorMessage(true);
                 }
             }
+            loginDialog.Dispose();
         }
     }
 }

@@ -107,6 +107,12 @@ namespace RMBrowseTool
 
         public void StartDetect(uint startIp, uint endIp)
         {
+            // The running search's worker reads the target list, so it is left as it is.
+            if (m_running)
+            {
+                return;
+            }
+
             m_targetAddressList.Clear();
 
             // The range is inclusive: 10..12 scans three addresses. If startIp > endIp the list
@@ -124,6 +130,11 @@ namespace RMBrowseTool
 
         public void StartDetect(List<uint> ipList, bool showDialog)
         {
+            if (m_running)
+            {
+                return;
+            }
+
             // The caller's list is used as is, not copied, so changes to it during the scan reach
             // the worker.
             m_targetAddressList = ipList;
@@ -144,6 +155,8 @@ namespace RMBrowseTool
                 return;
             }
             
+            // Set before the worker starts, so a second call made before it runs does nothing.
+            m_running = true;
             m_detectedDeviceList.Clear();
 
             TcpDeviceSearchDialog tcpDeviceSearchDialog = null;
@@ -246,8 +259,8 @@ namespace RMBrowseTool
                 }
                 else
                 {
-                    // Other models are added without a duplicate check.
-                    deviceList.Add(info.SerialNo, info);
+                    // Other models keep the last entry found for a serial number.
+                    deviceList[info.SerialNo] = info;
                 }
             }
 

@@ -351,7 +351,7 @@ namespace RMBrowseTool
 
       // Set before any work, so the device is never retried, even when the model matches no branch
       // or a file read throws. A device with SentCommand and no Sender counts as finished in
-      // IsCompleted.
+      // IsCompleted, unless it is an RM device waiting for its transfer request.
       dev.SentCommand = true;
       if (dev.Model.StartsWith("RM"))
       {
@@ -500,13 +500,16 @@ namespace RMBrowseTool
         else
         {
           // A rejected request from a listed device marks it RRQError, which IsCompleted counts as
-          // finished.
+          // finished; it may have been the last one outstanding.
           if (info!=null)
+          {
             info.RRQError = true;
+            CheckComplete();
+          }
         }
 
-        // waiting the next request
-        m_udpRequest.BeginReceive(new AsyncCallback(ReceiveRequestCallback), m_udpRequest);
+        // waiting the next request, unless that completed the update
+        m_udpRequest?.BeginReceive(new AsyncCallback(ReceiveRequestCallback), m_udpRequest);
       }
       catch (Exception e)
       {
@@ -522,6 +525,10 @@ namespace RMBrowseTool
         return;
 
       // Any false start is reported as StartError with progress 0, then completion is rechecked.
+      // No transfer request will come, so the device counts as finished like a rejected one.
+      TargetDeviceInfo info = FindInfo(ipAddress);
+      if (info != null)
+        info.RRQError = true;
       m_setUpdateStatus(ipAddress, UpdateStatus.StartError, 0);
 
       // check complete
@@ -577,10 +584,13 @@ namespace RMBrowseTool
     }
 
     // check all device is finished
+    // Senders finish on their own threads, so one check runs at a time, and once the update has
+    // completed (the socket is gone) a late status completes nothing again.
+    [MethodImpl(MethodImplOptions.Synchronized)]
     private void CheckComplete()
     {
       // check complete
-      if (IsCompleted())
+      if (m_udpRequest != null && IsCompleted())
       {
         // Closing the socket ends the pending receive. Stopping the timer lets IsUpdating depend
         // only on the senders.
@@ -643,7 +653,7 @@ namespace RMBrowseTool
         {
           n++;
         }
-        else if (td.SentCommand && td.Sender == null)
+        else if (td.SentCommand && td.Sender == null && td.CommandSender == null)
         {
           n++;
         }

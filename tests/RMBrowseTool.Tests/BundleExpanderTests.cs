@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace RMBrowseTool.Tests
@@ -50,7 +51,8 @@ namespace RMBrowseTool.Tests
         [Fact]
         public void TarGzBundleGivesTheBundleFileForAnRmModel()
         {
-            Write(Path.Combine(m_work, "src/rm-cg/model.json"), ModelJson("rm-cg", "V1.2.3/beta"));
+            // A pair with an unquoted value comes before the model.
+            Write(Path.Combine(m_work, "src/rm-cg/model.json"), "{\"build\": 1203, " + ModelJson("rm-cg", "V1.2.3/beta").Substring(1));
             Run("tar", "-czf ../RM-CG_v123.tar.gz rm-cg", Path.Combine(m_work, "src"));
 
             var expander = new BundleExpander(Path.Combine(m_work, "RM-CG_v123.tar.gz"));
@@ -94,6 +96,29 @@ namespace RMBrowseTool.Tests
             Assert.Equal(@"vxl1\prog.bin", info.Path);
             Assert.Equal(@"vxl1\module.dnt", info.DantePath);
             Assert.Equal("program", File.ReadAllText(expander.GetExpandPath() + @"\" + info.Path));
+        }
+
+        [Fact]
+        public void TarBundlesWithManyEntriesExpand()
+        {
+            // tar lists each entry it expands: 3000 of these names, outside and inside the
+            // sub-bundle, fill more than a pipe holds.
+            string cg = Path.Combine(m_work, "cg");
+            Write(Path.Combine(cg, "rm-cg/model.json"), ModelJson("rm-cg", "V1.3.0"));
+            for (int i = 0; i < 3000; i++)
+            {
+                File.WriteAllText(Path.Combine(cg, "rm-cg", "page-" + i.ToString("D5") + "-of-the-release-notes.txt"), "");
+            }
+            Directory.CreateDirectory(Path.Combine(m_work, "src/Firmware"));
+            Run("tar", "-czf ../src/Firmware/rm-cg.bundle rm-cg", cg);
+            Run("tar", "-czf ../Update.tar.gz Firmware -C ../cg rm-cg", Path.Combine(m_work, "src"));
+
+            var expanding = Task.Run(() => new BundleExpander(Path.Combine(m_work, "Update.tar.gz")));
+
+            Assert.True(expanding.Wait(60000));
+            var info = Assert.Single(expanding.Result.GetBundleFileInfos());
+            Assert.Equal(@"Firmware\rm-cg.bundle", info.Path);
+            Assert.Equal("V1.3.0", info.Version);
         }
 
         [Fact]

@@ -209,7 +209,8 @@ namespace RMBrowseTool.Tests
                 Start();
                 string file = Path.GetTempFileName();
 
-                m_manager.SaveDeviceListFile(file);
+                Assert.False(m_manager.SaveDeviceListFile(Path.Combine(NewFolder(), "devices.csv")));
+                Assert.True(m_manager.SaveDeviceListFile(file));
 
                 string[] lines = File.ReadAllLines(file);
                 Assert.Equal(7, lines.Length);

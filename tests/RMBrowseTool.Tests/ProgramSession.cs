@@ -220,6 +220,7 @@ namespace RMBrowseTool.Tests
                 });
             }, 90);
             Ui.Call(m_form, "OpenUpdateDialog");
+            Assert.True(Ui.Field<ListView>(dialog, "m_listViewDevice").IsDisposed);
             statuses = shown;
             return message;
         }
