@@ -339,6 +339,11 @@ namespace RMBrowseTool
                     else
                     {
                         m_currentBlockIndex++;
+                        // This is reported before the block goes out, whose ack may bring the
+                        // final status at once, and even when the send fails, with the Error
+                        // status following below. For example, index 1 of 4 reports 25.
+                        float percent = ((((float)m_currentBlockIndex) / ((float)endOfBlock)) * 100.0f);
+                        m_updateStatusChanged(m_ipAddress, UpdateStatus.Updating, (int)percent);
                         if (SendData())
                         {
                             // Wait Ack
@@ -348,10 +353,6 @@ namespace RMBrowseTool
                         {
                             error = true;
                         }
-                        // This is reported even when the send failed, and the Error status follows
-                        // below. For example, index 1 of 4 reports 25.
-                        float percent = ((((float)m_currentBlockIndex) / ((float)endOfBlock)) * 100.0f);
-                        m_updateStatusChanged(m_ipAddress, UpdateStatus.Updating, (int)percent);
                     }
                 }
                 else if (ack == ACK_STATE.ACK_SKIP)
