@@ -242,7 +242,7 @@ namespace RMBrowseTool.Tests
         {
             string args = Path.Combine(ProgramFolder, "Tools/PresetRecall.exe.args");
             File.Delete(args);
-            RunInProgramFolder(() =>
+            RunInFolder(ProgramFolder, () =>
             {
                 Start();
                 Ui.Field<ToolStripMenuItem>(m_form, "presetRecallPToolStripMenuItem").PerformClick();
@@ -299,7 +299,7 @@ namespace RMBrowseTool.Tests
         [Fact]
         public void CloseAndExitEndTheProgram()
         {
-            RunInProgramFolder(() =>
+            RunInFolder(ProgramFolder, () =>
             {
                 Start();
                 Ui.Click(m_form, "m_buttonClose");

@@ -55,13 +55,13 @@ namespace RMBrowseTool.Tests
         }
 
         /// <summary>
-        /// Runs the test body as Run does, with the program's build folder as the working
-        /// directory, where the Tools menu finds its tools.
+        /// Runs the test body as Run does, with the folder as the working directory, where the
+        /// Tools menu finds its tools (the program's build folder has them).
         /// </summary>
-        internal void RunInProgramFolder(Action body)
+        internal void RunInFolder(string folder, Action body)
         {
             string directory = Environment.CurrentDirectory;
-            Environment.CurrentDirectory = ProgramFolder;
+            Environment.CurrentDirectory = folder;
             try
             {
                 Run(body);

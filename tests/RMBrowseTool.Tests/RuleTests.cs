@@ -344,24 +344,15 @@ namespace RMBrowseTool.Tests
             // A tool file that may not be run.
             string folder = NewFolder();
             BundleExpanderTests.Write(Path.Combine(folder, "Tools/PresetRecall.exe"), "");
-            string directory = Environment.CurrentDirectory;
-            Environment.CurrentDirectory = folder;
-            try
+            RunInFolder(folder, () =>
             {
-                Run(() =>
-                {
-                    m_form = new MainForm(m_manager);
-                    var item = Ui.Field<ToolStripMenuItem>(m_form, "presetRecallPToolStripMenuItem");
-                    item.PerformClick();
-                    item.PerformClick();
+                m_form = new MainForm(m_manager);
+                var item = Ui.Field<ToolStripMenuItem>(m_form, "presetRecallPToolStripMenuItem");
+                item.PerformClick();
+                item.PerformClick();
 
-                    Assert.True(m_form.IsRefreshButtonEnabled());
-                });
-            }
-            finally
-            {
-                Environment.CurrentDirectory = directory;
-            }
+                Assert.True(m_form.IsRefreshButtonEnabled());
+            });
         }
 
         [Fact]
