@@ -183,8 +183,9 @@ namespace RMBrowseTool {
 			// The timer is stopped so it fires once per detection run. A tool started meanwhile
 			// keeps the buttons disabled.
 			m_detectWaitTimer.Stop();
-			m_buttonRefresh.Enabled = IsRefreshButtonEnabled();
-			m_buttonNetwork.Enabled = IsRefreshButtonEnabled();
+			var isEnabled = IsRefreshButtonEnabled();
+			m_buttonRefresh.Enabled = isEnabled;
+			m_buttonNetwork.Enabled = isEnabled;
 		}
 
 		/// <summary>
