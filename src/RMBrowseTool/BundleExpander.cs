@@ -179,7 +179,7 @@ namespace RMBrowseTool {
             bool bRet = false;
             try
             {
-                using (var fs = new FileStream(filePath, FileMode.Open))
+                using (var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read))
                 {
                     var reader = new DiscUtils.SquashFs.SquashFileSystemReader(fs);
                     // Only model.json is extracted, into an rm-wap folder, so LoadModelJson finds

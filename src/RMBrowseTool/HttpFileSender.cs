@@ -225,8 +225,7 @@ namespace RMBrowseTool
 
         /// <summary>
         /// Header and bundle go out as one concatenated buffer, so the bundle is held twice in
-        /// memory while it exists. One Read is taken as the whole reply, which must carry
-        /// "request": "accepted".
+        /// memory while it exists. The whole reply must carry "request": "accepted".
         /// </summary>
         private bool SendPostSystemUpdate()
         {
@@ -246,8 +245,13 @@ namespace RMBrowseTool
             m_stream.Write(command, 0, command.Length);
 
             byte[] data = new byte[ReadBufferSize];
-            m_stream.Read(data, 0, data.Length);
-            string authResponse = Encoding.UTF8.GetString(data);
+            string authResponse = "";
+            int read;
+            do
+            {
+                read = m_stream.Read(data, 0, data.Length);
+                authResponse += Encoding.UTF8.GetString(data, 0, read);
+            } while (read > 0 && (authResponse.Contains("\r\n\r\n") == false || CheckContentLength(authResponse) == false));
 
             return CheckPostSystemUpdate(authResponse);
         }

@@ -197,7 +197,7 @@ namespace RMBrowseTool
 
                 bool ok = true;
                 string reply = SendCommand(cmdString, ns);
-                // This is a case-insensitive prefix match on whatever a single Read returned.
+                // This is a case-insensitive prefix match on the reply.
                 if (reply.StartsWith(ReplyUpdateRequest, StringComparison.CurrentCultureIgnoreCase) == false)
                 {
                     ok = false;
@@ -286,10 +286,15 @@ namespace RMBrowseTool
             ns.Write(sendData, 0, sendData.Length);
 
             byte[] receiveData = new byte[1024];
-            // One Read returns only the bytes already arrived, at most 1024. A longer reply is cut
-            // to this chunk, and a closed peer gives an empty string.
-            int length = ns.Read(receiveData, 0, receiveData.Length);
-            string returnString = enc.GetString(receiveData, 0, length);
+            // Reads go on until the reply ends with \n, so a line split across reads is whole; a
+            // closed peer ends them.
+            string returnString = "";
+            int length;
+            do
+            {
+                length = ns.Read(receiveData, 0, receiveData.Length);
+                returnString += enc.GetString(receiveData, 0, length);
+            } while (length > 0 && returnString.EndsWith("\n") == false);
             return returnString;
         }
 
@@ -302,8 +307,13 @@ namespace RMBrowseTool
         {
             Encoding enc = GetEncoding();
             byte[] receiveData = new byte[1024];
-            int length = ns.Read(receiveData, 0, receiveData.Length);
-            string returnString = enc.GetString(receiveData, 0, length);
+            string returnString = "";
+            int length;
+            do
+            {
+                length = ns.Read(receiveData, 0, receiveData.Length);
+                returnString += enc.GetString(receiveData, 0, length);
+            } while (length > 0 && returnString.EndsWith("\n") == false);
             return returnString;
         }
 

@@ -88,7 +88,7 @@ namespace RMBrowseTool
             // The timer is stopped at entry and restarted only after the reply is handled. A read
             // that blocks up to 5 s therefore never overlaps the next poll, even with AutoReset
             // on.
-            m_runModeTimer.Stop();
+            m_runModeTimer?.Stop();
             if (m_tcpClient == null)
             {
                 return;
@@ -130,12 +130,12 @@ namespace RMBrowseTool
                 // stopped, which ends polling.
                 if (find == true)
                 {
-                    m_tcpClient.Dispose();
+                    m_tcpClient?.Dispose();
                     m_tcpClient = null;
                 }
                 else
                 {
-                    m_runModeTimer.Start();
+                    m_runModeTimer?.Start();
                 }
             }
             catch (Exception ex)
@@ -146,7 +146,7 @@ namespace RMBrowseTool
                 m_retryCount++;
                 if (m_retryCount < 3)
                 {
-                    m_runModeTimer.Start();
+                    m_runModeTimer?.Start();
                 }
                 else
                 {
@@ -168,8 +168,14 @@ namespace RMBrowseTool
         {
             Encoding enc = new System.Text.ASCIIEncoding();
             byte[] receiveData = new byte[1024];
-            int length = ns.Read(receiveData, 0, receiveData.Length);
-            string returnString = enc.GetString(receiveData, 0, length);
+            string returnString = "";
+            int length;
+            // A line split across reads is read on until its \n, so it is checked whole.
+            do
+            {
+                length = ns.Read(receiveData, 0, receiveData.Length);
+                returnString += enc.GetString(receiveData, 0, length);
+            } while (length > 0 && returnString.EndsWith("\n") == false);
             return returnString;
         }
 

@@ -565,10 +565,16 @@ namespace RMBrowseTool
             // receive response
             Byte[] rx_buffer = new Byte[1024];
 
-            // Only one Read is made, so the reply is whatever arrived in it, up to 1024 bytes.
-            int length = ns.Read(rx_buffer, 0, rx_buffer.Length);
-            
-            return encoding.GetString(rx_buffer, 0, length);
+            // Reads go on until the reply ends with \n, so a line split across reads is whole.
+            string rx_string = "";
+            int length;
+            do
+            {
+                length = ns.Read(rx_buffer, 0, rx_buffer.Length);
+                rx_string += encoding.GetString(rx_buffer, 0, length);
+            } while (length > 0 && rx_string.EndsWith("\n") == false);
+
+            return rx_string;
         }
 
         private string GetDataString(string str)
