@@ -285,17 +285,8 @@ namespace RMBrowseTool
             byte[] sendData = enc.GetBytes(cmd);
             ns.Write(sendData, 0, sendData.Length);
 
-            byte[] receiveData = new byte[1024];
-            // Reads go on until the reply ends with \n, so a line split across reads is whole; a
-            // closed peer ends them.
-            string returnString = "";
-            int length;
-            do
-            {
-                length = ns.Read(receiveData, 0, receiveData.Length);
-                returnString += enc.GetString(receiveData, 0, length);
-            } while (length > 0 && returnString.EndsWith("\n") == false);
-            return returnString;
+            // The reply is read as a notice is.
+            return ReadNotify(ns);
         }
 
         /// <summary>
@@ -309,6 +300,8 @@ namespace RMBrowseTool
             byte[] receiveData = new byte[1024];
             string returnString = "";
             int length;
+            // Reads go on until the text ends with \n, so a line split across reads is whole; a
+            // closed peer ends them.
             do
             {
                 length = ns.Read(receiveData, 0, receiveData.Length);
