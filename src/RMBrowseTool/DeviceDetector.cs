@@ -267,8 +267,8 @@ namespace RMBrowseTool
                 YSDPPacket packet = new YSDPPacket(ip);
                 byte[] data = packet.ToData();
 
-                IPEndPoint santa = new IPEndPoint(broadcast, PortNumber);
-                m_udpClient.Send(data, data.Length, santa);
+                IPEndPoint broadcastEndPoint = new IPEndPoint(broadcast, PortNumber);
+                m_udpClient.Send(data, data.Length, broadcastEndPoint);
 
                 // timer
                 if (m_detectCancelTimer == null)
@@ -449,7 +449,7 @@ namespace RMBrowseTool
 
                     // The timer is not stored here. DetectDelayTimerElapsed disposes it after it
                     // fires.
-                    DetectDelayTimer t = new DetectDelayTimer(this, info.SerialNo);
+                    new DetectDelayTimer(this, info.SerialNo);
                 }
             }
 
