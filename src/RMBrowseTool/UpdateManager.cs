@@ -138,7 +138,7 @@ namespace RMBrowseTool
         foreach (var device in m_devList)
         {
           (device.Sender as IDisposable)?.Dispose();
-          ((IDisposable)device.CommandSender)?.Dispose();
+          device.CommandSender?.Dispose();
         }
         m_devList.Clear();
       }
@@ -214,7 +214,7 @@ namespace RMBrowseTool
       foreach (var device in m_devList)
       {
         (device.Sender as IDisposable)?.Dispose();
-        ((IDisposable)device.CommandSender)?.Dispose();
+        device.CommandSender?.Dispose();
       }
       m_devList.Clear();
     }
@@ -458,24 +458,24 @@ namespace RMBrowseTool
 
         // Starts true and each failed check clears it, so true here means the request passed every
         // check.
-        bool isNG = true;
+        bool isValid = true;
         // check opecode
-        if (packet.OpCode != RequestPacket.Opecode.RRQ) isNG = false;
+        if (packet.OpCode != RequestPacket.Opecode.RRQ) isValid = false;
 
         // check mode
-        if (packet.Mode != "octet") isNG = false;
+        if (packet.Mode != "octet") isValid = false;
 
         // check filepath
-        if (packet.FileName == string.Empty) isNG = false;
+        if (packet.FileName == string.Empty) isValid = false;
         string ip = endpoint.Address.ToString();
         string path = packet.FileName.Replace('/', '\\');
         // The requested name must equal the firmware path given for that source IP.
-        if (CheckFilePath(ip, path) == false) isNG = false;
+        if (CheckFilePath(ip, path) == false) isValid = false;
 
         TargetDeviceInfo info = FindInfo(ip);
-        if (info == null) isNG = false;
+        if (info == null) isValid = false;
 
-        if (isNG)
+        if (isValid)
         {
           // write log
           Console.WriteLine(string.Format("RRQ:{0}({1})", info.Model, info.IPAddress));
