@@ -188,7 +188,7 @@ namespace RMBrowseTool {
                 if (m_blinkTimer != null) {
                     // The timer is stopped before disposal so no callback fires on a disposed
                     // control.
-                    m_blinkTimer.Change(-1, -1);
+                    m_blinkTimer.Change(Timeout.Infinite, Timeout.Infinite);
                     m_blinkTimer.Dispose();
                     m_blinkTimer = null;
                 }

@@ -88,7 +88,7 @@ namespace RMBrowseTool
         /// </summary>
         private string ToVersionString(string ver)
         {
-            if ( ver.Length != 4 )
+            if ( ver.Length != VersionLength )
             {
                 return "";
             }

@@ -37,7 +37,7 @@ namespace RMBrowseTool
             {
                 try
                 {
-                    if( !client.ConnectAsync(m_host, 80).Wait(HttpConnectTimeout))
+                    if( !client.ConnectAsync(m_host, HttpPortNumber).Wait(HttpConnectTimeout))
                     {
                         return;
                     }

@@ -110,7 +110,7 @@ namespace RMBrowseTool
             {
                 client = new TcpClient();
                 
-                if ( !client.ConnectAsync(m_host, 80).Wait(HttpConnectTimeout) )
+                if ( !client.ConnectAsync(m_host, HttpPortNumber).Wait(HttpConnectTimeout) )
                 {
                     m_resultType = ResultType.Error_Timeout;
                     m_finished = true;
@@ -180,7 +180,7 @@ namespace RMBrowseTool
                             // earlier login is reused without logging in again.
                             client = new TcpClient();
 
-                            if (!client.ConnectAsync(m_host, 80).Wait(HttpConnectTimeout))
+                            if (!client.ConnectAsync(m_host, HttpPortNumber).Wait(HttpConnectTimeout))
                             {
                                 m_resultType = ResultType.Error_Timeout;
                                 m_finished = true;
