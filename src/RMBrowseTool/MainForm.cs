@@ -1503,7 +1503,7 @@ namespace RMBrowseTool {
 				// over their first 4 bytes only.
 				int end = Math.Min(bx.Length, by.Length);
 				for(int i = 0; i < end; i++) {
-					result = ((int)bx[i]) - ((int)by[i]);
+					result = bx[i] - by[i];
 					if( result != 0 ) {
 						break;
 					}

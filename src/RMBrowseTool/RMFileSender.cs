@@ -236,7 +236,7 @@ namespace RMBrowseTool
                         {
                             // Computed after the block is sent. Example: with final index 3,
                             // sending block 1 reports 33.
-                            float progress = ((float)m_currentBlockIndex / (float)finalBlockIndex) * 100;
+                            float progress = ((float)m_currentBlockIndex / finalBlockIndex) * 100;
                             m_updateStatusChanged(m_ipAddress, UpdateStatus.Updating, (int)progress);
                         }
                         else

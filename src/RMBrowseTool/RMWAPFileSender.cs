@@ -65,7 +65,7 @@ namespace RMBrowseTool
                         // Progress is reported before the next block is sent: the block's ack,
                         // and with the last one the final status, can come on another thread as
                         // soon as it goes out. For example, index 1 of an end count of 2 reports 50.
-                        float percent = ((((float)m_currentBlockIndex) / ((float)endOfBlock)) * 100.0f);
+                        float percent = ((float)m_currentBlockIndex / endOfBlock) * 100.0f;
                         m_updateStatusChanged(m_ipAddress, UpdateStatus.Updating, (int)percent);
                         if (!SendData())
                         {

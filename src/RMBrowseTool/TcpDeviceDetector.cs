@@ -353,7 +353,7 @@ namespace RMBrowseTool
                 {
                     string target = LongIPToString(ip);
 
-                    info.IPAddress = target.ToString();
+                    info.IPAddress = target;
 
                     // Wait returns false if no connection is made within 1000 ms. A refused
                     // connection throws and lands in the catch.
