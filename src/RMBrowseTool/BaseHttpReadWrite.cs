@@ -136,16 +136,14 @@ namespace RMBrowseTool
 
         protected string GetValidateBody()
         {
-            string ret = "", strHash = "", strTmp = "";
+            string ret = "", strHash = "";
             using (MD5 md5 = System.Security.Cryptography.MD5.Create())
             {
-                strTmp = "";
-                byte[] tmp = md5.ComputeHash(Encoding.UTF8.GetBytes(m_password));
-                foreach (var item in tmp)
+                byte[] hash = md5.ComputeHash(Encoding.UTF8.GetBytes(m_password));
+                foreach (var item in hash)
                 {
-                    strTmp += string.Format("{0:x2}", item);
+                    strHash += string.Format("{0:x2}", item);
                 }
-                strHash = strTmp;
 
                 ret = "{";
                 ret += string.Format("\"admin\": \"{0}\"", strHash);
@@ -213,16 +211,14 @@ namespace RMBrowseTool
 
         protected string GetAuthenticateBody()
         {
-            string ret = "", strHash = "", strTmp = "";
+            string ret = "", strHash = "";
             using (MD5 md5 = System.Security.Cryptography.MD5.Create())
             {
-                strTmp = "";
-                byte[] tmp = md5.ComputeHash(Encoding.UTF8.GetBytes(m_password));
-                foreach (var item in tmp)
+                byte[] hash = md5.ComputeHash(Encoding.UTF8.GetBytes(m_password));
+                foreach (var item in hash)
                 {
-                    strTmp += string.Format("{0:x2}", item);
+                    strHash += string.Format("{0:x2}", item);
                 }
-                strHash = strTmp;
 
                 ret = "{";
                 ret += string.Format("\"user-id\": \"admin\", \"password\": \"{0}\"", strHash);

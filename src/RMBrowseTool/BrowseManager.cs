@@ -381,8 +381,7 @@ namespace RMBrowseTool {
         /// </summary>
         private static string GetNumberString(string str) {
             string ret = "";
-            string chars = str;
-            foreach(char chr in chars) {
+            foreach(char chr in str) {
                 if (('0' <= chr) && (chr <= '9')) {
                     ret += chr.ToString();
                 }

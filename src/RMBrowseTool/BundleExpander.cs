@@ -354,8 +354,7 @@ namespace RMBrowseTool {
         /// </summary>
         private string GetNumberString(string str){
             string ret = "";
-            string chars = str;
-            foreach(char chr in chars) {
+            foreach(char chr in str) {
                 if ((chr < '0') || ('9' < chr)) {
                     break;
                 }
