@@ -155,14 +155,14 @@ namespace RMBrowseTool {
                 } catch {
                 }
             }
-            FileInfo parentDir = new FileInfo(filePath);
+            FileInfo archiveFile = new FileInfo(filePath);
             // Expects the archive to unpack into a folder named after the file up to its first
             // dot, e.g. "rm-cr.bundle" gives "rm-cr". A name with no dot makes Substring throw.
-            int idx = parentDir.Name.IndexOf('.');
-            string expandedDic = parentDir.Name.Substring(0, idx);
+            int idx = archiveFile.Name.IndexOf('.');
+            string expandedDir = archiveFile.Name.Substring(0, idx);
             DirectoryInfo dirInfo = new DirectoryInfo(expandPath);
             foreach (var dir in dirInfo.GetDirectories()) {
-                if (dir.Name == expandedDic) {
+                if (dir.Name == expandedDir) {
                     return true;
                 }
             }
@@ -170,7 +170,7 @@ namespace RMBrowseTool {
         }
 
         /// <summary>
-        /// SaquashFS 圧縮されたファイルを展開する　Unity用
+        /// SquashFS 圧縮されたファイルを展開する　Unity用
         /// </summary>
         /// <param name="filePath">アーカイブ圧縮パス</param>
         /// <param name="expandPath">展開先パス</param>
@@ -243,8 +243,8 @@ namespace RMBrowseTool {
         /// <param name="path">展開先パス</param>
         private void LoadModelJson(string path, bool unity) {
             DirectoryInfo root = new DirectoryInfo(path);
-            foreach(DirectoryInfo fi in root.EnumerateDirectories()) {
-                string modelJson = fi.FullName + @"\model.json";
+            foreach(DirectoryInfo dir in root.EnumerateDirectories()) {
+                string modelJson = dir.FullName + @"\model.json";
                 if (File.Exists(modelJson)) {
                     JsonLoader loader = new JsonLoader(modelJson);
 
@@ -257,26 +257,26 @@ namespace RMBrowseTool {
                             (info.Model == "CTL-BN1")) {
                             // In the nested layout the firmware file sits next to its expanded
                             // folder with the same name plus .bundle.
-                            info.Path = GetRelativePath(fi.FullName + ".bundle");
+                            info.Path = GetRelativePath(dir.FullName + ".bundle");
                         } else if (info.Model.StartsWith("VXL1")) {
-                            string gpath = FindBin(fi.FullName);
-                            info.Path = GetRelativePath(gpath);
-                            string pdnt = FindDnt(fi.FullName);
-                            info.DantePath = GetRelativePath(pdnt);
+                            string binPath = FindBin(dir.FullName);
+                            info.Path = GetRelativePath(binPath);
+                            string dntPath = FindDnt(dir.FullName);
+                            info.DantePath = GetRelativePath(dntPath);
                         }
                     } else {
                         if ((info.Model.StartsWith("RM")) ||
                             (info.Model == "VXC2P") ||
                             (info.Model == "CTL-BN1")) {
-                            FileInfo gi = new FileInfo(m_fileName);
+                            FileInfo bundleFile = new FileInfo(m_fileName);
                             // For a single bundle, the firmware path is the name of the bundle
                             // file that was opened.
-                            info.Path = gi.Name;
+                            info.Path = bundleFile.Name;
                         } else if (info.Model.StartsWith("VXL1")) {
-                            string gpath = FindBin(fi.FullName);
-                            info.Path = GetRelativePath(gpath);
-                            string pdnt = FindDnt(fi.FullName);
-                            info.DantePath = GetRelativePath(pdnt);
+                            string binPath = FindBin(dir.FullName);
+                            info.Path = GetRelativePath(binPath);
+                            string dntPath = FindDnt(dir.FullName);
+                            info.DantePath = GetRelativePath(dntPath);
                         }
                     }
                     m_bundleFileInfo.Add(info);
