@@ -245,15 +245,15 @@ namespace RMBrowseTool
             m_stream.Write(command, 0, command.Length);
 
             byte[] data = new byte[ReadBufferSize];
-            string authResponse = "";
+            string updateResponse = "";
             int read;
             do
             {
                 read = m_stream.Read(data, 0, data.Length);
-                authResponse += Encoding.UTF8.GetString(data, 0, read);
-            } while (read > 0 && (authResponse.Contains("\r\n\r\n") == false || CheckContentLength(authResponse) == false));
+                updateResponse += Encoding.UTF8.GetString(data, 0, read);
+            } while (read > 0 && (updateResponse.Contains("\r\n\r\n") == false || CheckContentLength(updateResponse) == false));
 
-            return CheckPostSystemUpdate(authResponse);
+            return CheckPostSystemUpdate(updateResponse);
         }
 
         private bool CheckPostSystemUpdate(string response)
@@ -299,16 +299,16 @@ namespace RMBrowseTool
 
             while (true)
             {
-                string info = string.Format("GET http://{0}/api/v0/system/update HTTP/1.1\r\n", m_host);
-                info += "Accept: application/json, text/plain, */*\r\n";
-                info += string.Format("authorization: bearer {0}\r\n", m_token);
-                info += "Connection: keep-alive\r\n";
-                info += "\r\n";
+                string query = string.Format("GET http://{0}/api/v0/system/update HTTP/1.1\r\n", m_host);
+                query += "Accept: application/json, text/plain, */*\r\n";
+                query += string.Format("authorization: bearer {0}\r\n", m_token);
+                query += "Connection: keep-alive\r\n";
+                query += "\r\n";
 
                 string received = "";
                 try
                 {
-                    received = Send(info);
+                    received = Send(query);
                     if ( received.Length == 0)
                     {
                         System.Console.WriteLine("Response is empty.");

@@ -396,9 +396,9 @@ namespace RMBrowseTool
         /// </summary>
         private byte[] CreateOptionAckPacket()
         {
-            byte[] receivedBytes = new byte[2];
-            receivedBytes[0] = 0x00;
-            receivedBytes[1] = 0x06;
+            byte[] opcodeBytes = new byte[2];
+            opcodeBytes[0] = 0x00;
+            opcodeBytes[1] = 0x06;
 
             System.Text.Encoding ascii = System.Text.Encoding.ASCII;
             byte[] tSizeBytes = ascii.GetBytes(OptionTSize);
@@ -409,13 +409,13 @@ namespace RMBrowseTool
             byte[] timeoutBytes = ascii.GetBytes(OptionTimeout);
             byte[] timeoutValueBytes = ascii.GetBytes(TimeoutValueString);
 
-            byte[] bytes = new byte[receivedBytes.Length + tSizeBytes.Length + 1 + tSizeValueBytes.Length + 1
+            byte[] bytes = new byte[opcodeBytes.Length + tSizeBytes.Length + 1 + tSizeValueBytes.Length + 1
                                                 + blksizeBytes.Length + 1 + blksizeValueBytes.Length + 1
                                                 + timeoutBytes.Length + 1 + timeoutValueBytes.Length + 1];
 
             int start = 0;
-            CopyBytes(ref receivedBytes, ref bytes, start);
-            start += receivedBytes.Length;
+            CopyBytes(ref opcodeBytes, ref bytes, start);
+            start += opcodeBytes.Length;
             CopyBytes(ref tSizeBytes, ref bytes, start);
             start += tSizeBytes.Length + 1;
             CopyBytes(ref tSizeValueBytes, ref bytes, start);

@@ -12,10 +12,10 @@ namespace RMBrowseTool
 
     public static bool GetMacAddress(uint ip, DeviceInfo info)
     {
-      var ip2 = BitConverter.ToInt32(BitConverter.GetBytes(ip).Reverse().ToArray(), 0);
+      var destIp = BitConverter.ToInt32(BitConverter.GetBytes(ip).Reverse().ToArray(), 0);
       byte[] macAddr = new byte[6];
       int macAddrLen = macAddr.Length;
-      int res = SendARP(ip2, 0, macAddr, ref macAddrLen);
+      int res = SendARP(destIp, 0, macAddr, ref macAddrLen);
       // Any nonzero result leaves info unchanged.
       if (res != 0)
       {
