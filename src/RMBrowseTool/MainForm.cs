@@ -63,7 +63,7 @@ namespace RMBrowseTool {
 		/// <summary>
 		///	PresetRecallのプロセス
 		/// </summary>
-		private Process m_procPesetRecall;
+		private Process m_procPresetRecall;
 
 		/// <summary>
 		///	RoomCombinerのプロセス
@@ -105,7 +105,7 @@ namespace RMBrowseTool {
 		private System.Windows.Forms.ColumnHeader columnHeader8;
 		private System.Windows.Forms.ColumnHeader columnHeader1;
 		private System.Windows.Forms.ColumnHeader columnHeader2;
-		private System.Windows.Forms.Button m_buttonIdenfity;
+		private System.Windows.Forms.Button m_buttonIdentify;
 		private System.Windows.Forms.MenuStrip m_menuStrip;
 		private System.Windows.Forms.ToolStripMenuItem m_toolStripMenuItemFile;
 		private System.Windows.Forms.ToolStripMenuItem m_toolStripMenuItemExit;
@@ -246,8 +246,8 @@ namespace RMBrowseTool {
 
 			for(int i = 0; i < m_listViewDeviceInfo.Items.Count; i++) {
 				ListViewItem item = m_listViewDeviceInfo.Items[i];
-				var tmp = item.Tag as DeviceInfo;
-				if( tmp.IPAddress == ip ) {
+				var listed = item.Tag as DeviceInfo;
+				if( listed.IPAddress == ip ) {
 					// A null info means the device is removed from the list.
 					if( info == null ) {
 						m_listViewDeviceInfo.Items.Remove(item);
@@ -292,7 +292,7 @@ namespace RMBrowseTool {
 		private void ButtonRefresh_Click(object sender, EventArgs e) {
 			// デバイスの検出待ち時間
 			m_detectWaitTimer.Start();
-			m_buttonIdenfity.Enabled = false;
+			m_buttonIdentify.Enabled = false;
 			m_buttonBrowse.Enabled = false;
 			m_buttonRefresh.Enabled = false;
 			m_buttonNetwork.Enabled = false;
@@ -318,7 +318,7 @@ namespace RMBrowseTool {
 
 			// デバイスの検出待ち時間
 			m_detectWaitTimer.Start();
-			m_buttonIdenfity.Enabled = false;
+			m_buttonIdentify.Enabled = false;
 			m_buttonBrowse.Enabled = false;
 			m_browseManager.StartDetectDevice();
 			m_buttonRefresh.Enabled = false;
@@ -328,7 +328,7 @@ namespace RMBrowseTool {
 		/// <summary>
 		/// Identifyボタンが押下されました。
 		/// </summary>
-		private void ButtonIdenfity_Click(object sender, EventArgs e) {
+		private void ButtonIdentify_Click(object sender, EventArgs e) {
 			string ip = GetSelectedIPAddress();
 			if( ip == "" ) {
 				return;
@@ -460,13 +460,13 @@ namespace RMBrowseTool {
 		private void ListViewDeviceInfo_ColumnClick(object sender, ColumnClickEventArgs e) {
 			// A new sorter object is assigned on every click because assigning it is what triggers
 			// the re-sort.
-			var temp = m_listViewDeviceInfo.ListViewItemSorter;
-			if( temp == null ) {
+			var current = m_listViewDeviceInfo.ListViewItemSorter;
+			if( current == null ) {
 				m_listViewDeviceInfo.ListViewItemSorter = new CustomItemSorter(e.Column, true);
 			} else {
-				CustomItemSorter param = temp as CustomItemSorter;
-				int col = param.Column;
-				bool asc = param.Ascending;
+				CustomItemSorter sorter = current as CustomItemSorter;
+				int col = sorter.Column;
+				bool asc = sorter.Ascending;
 
 				// The same column toggles direction; a different column keeps the previous
 				// direction rather than resetting to ascending.
@@ -496,7 +496,7 @@ namespace RMBrowseTool {
 			// without a web UI.
 			bool enabled = m_listViewDeviceInfo.SelectedIndices.Count == 0 ? false : true;
 			m_buttonBrowse.Enabled = enabled;
-			m_buttonIdenfity.Enabled = enabled;
+			m_buttonIdentify.Enabled = enabled;
 
 			if( enabled ) {
 				var item = m_listViewDeviceInfo.SelectedItems[0];
@@ -742,30 +742,30 @@ namespace RMBrowseTool {
 			}
 
 			// 起動済みなら終了している場合のみ再起動する
-			if( m_procPesetRecall != null ) {
+			if( m_procPresetRecall != null ) {
 				// The same Process object is restarted with arguments rebuilt from the current
 				// list. A tool that is still running is not started twice.
-				if( m_procPesetRecall.HasExited ) {
-					m_procPesetRecall.StartInfo.Arguments = CreateToolArguments();
-					m_procPesetRecall.Start();
+				if( m_procPresetRecall.HasExited ) {
+					m_procPresetRecall.StartInfo.Arguments = CreateToolArguments();
+					m_procPresetRecall.Start();
 				}
 				UpdateRefreshButtonEnable();
 				return;
 			}
 
 			try {
-				m_procPesetRecall = new Process();
-				m_procPesetRecall.StartInfo.FileName = file.FullName;
-				m_procPesetRecall.StartInfo.Arguments = CreateToolArguments();
+				m_procPresetRecall = new Process();
+				m_procPresetRecall.StartInfo.FileName = file.FullName;
+				m_procPresetRecall.StartInfo.Arguments = CreateToolArguments();
 				// Exited is raised only when EnableRaisingEvents is true. It comes on a worker
 				// thread, which is why UpdateRefreshButtonEnable marshals itself.
-				m_procPesetRecall.EnableRaisingEvents = true;
-				m_procPesetRecall.Exited += PesetRecallProcess_Exited;
-				m_procPesetRecall.Start();
+				m_procPresetRecall.EnableRaisingEvents = true;
+				m_procPresetRecall.Exited += PresetRecallProcess_Exited;
+				m_procPresetRecall.Start();
 			} catch {
 				// A tool that could not be started is not kept, so HasExited is never asked of it.
-				m_procPesetRecall.Dispose();
-				m_procPesetRecall = null;
+				m_procPresetRecall.Dispose();
+				m_procPresetRecall = null;
 			}
 			UpdateRefreshButtonEnable();
 		}
@@ -773,7 +773,7 @@ namespace RMBrowseTool {
 		/// <summary>
 		/// PresetRecall が終了しました。
 		/// </summary>
-		private void PesetRecallProcess_Exited(object sender, EventArgs e) {
+		private void PresetRecallProcess_Exited(object sender, EventArgs e) {
 			UpdateRefreshButtonEnable();
 		}
 
@@ -886,8 +886,8 @@ namespace RMBrowseTool {
 		public bool IsRefreshButtonEnabled() {
 			// This is true when no tool was launched or every launched tool has exited.
 			var enabled = true;
-			if( (m_procPesetRecall != null) &&
-				(!m_procPesetRecall.HasExited) ) {
+			if( (m_procPresetRecall != null) &&
+				(!m_procPresetRecall.HasExited) ) {
 				enabled = false;
 			}
 			if( (m_procRoomCombiner != null) &&
@@ -1007,11 +1007,11 @@ namespace RMBrowseTool {
 		private void MainForm_FormClosed(object sender, FormClosedEventArgs e) {
 			// Tools still running when the form closes are killed, and every Process object is
 			// disposed.
-			if( m_procPesetRecall != null ) {
-				if( !m_procPesetRecall.HasExited ) {
-					m_procPesetRecall.Kill();
+			if( m_procPresetRecall != null ) {
+				if( !m_procPresetRecall.HasExited ) {
+					m_procPresetRecall.Kill();
 				}
-				m_procPesetRecall.Dispose();
+				m_procPresetRecall.Dispose();
 			}
 			if( m_procRoomCombiner != null ) {
 				if( !m_procRoomCombiner.HasExited ) {
@@ -1058,7 +1058,7 @@ namespace RMBrowseTool {
 			this.columnHeader1 = new System.Windows.Forms.ColumnHeader();
 			this.columnHeader2 = new System.Windows.Forms.ColumnHeader();
 			this.columnHeaderWebUI = new System.Windows.Forms.ColumnHeader();
-			this.m_buttonIdenfity = new System.Windows.Forms.Button();
+			this.m_buttonIdentify = new System.Windows.Forms.Button();
 			this.m_menuStrip = new System.Windows.Forms.MenuStrip();
 			this.m_toolStripMenuItemFile = new System.Windows.Forms.ToolStripMenuItem();
 			this.updateUToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
@@ -1204,17 +1204,17 @@ namespace RMBrowseTool {
 			// 
 			this.columnHeaderWebUI.Text = "Web UI";
 			// 
-			// m_buttonIdenfity
+			// m_buttonIdentify
 			// 
-			this.m_buttonIdenfity.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
-			this.m_buttonIdenfity.Enabled = false;
-			this.m_buttonIdenfity.Location = new System.Drawing.Point(565, 306);
-			this.m_buttonIdenfity.Name = "m_buttonIdenfity";
-			this.m_buttonIdenfity.Size = new System.Drawing.Size(75, 23);
-			this.m_buttonIdenfity.TabIndex = 5;
-			this.m_buttonIdenfity.Text = "Identify";
-			this.m_buttonIdenfity.UseVisualStyleBackColor = true;
-			this.m_buttonIdenfity.Click += new System.EventHandler(this.ButtonIdenfity_Click);
+			this.m_buttonIdentify.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
+			this.m_buttonIdentify.Enabled = false;
+			this.m_buttonIdentify.Location = new System.Drawing.Point(565, 306);
+			this.m_buttonIdentify.Name = "m_buttonIdentify";
+			this.m_buttonIdentify.Size = new System.Drawing.Size(75, 23);
+			this.m_buttonIdentify.TabIndex = 5;
+			this.m_buttonIdentify.Text = "Identify";
+			this.m_buttonIdentify.UseVisualStyleBackColor = true;
+			this.m_buttonIdentify.Click += new System.EventHandler(this.ButtonIdentify_Click);
 			// 
 			// m_menuStrip
 			// 
@@ -1387,7 +1387,7 @@ namespace RMBrowseTool {
 			this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
 			this.ClientSize = new System.Drawing.Size(814, 341);
 			this.Controls.Add(this.m_buttonUpdate);
-			this.Controls.Add(this.m_buttonIdenfity);
+			this.Controls.Add(this.m_buttonIdentify);
 			this.Controls.Add(this.m_buttonNetwork);
 			this.Controls.Add(this.m_buttonRefresh);
 			this.Controls.Add(this.m_buttonClose);

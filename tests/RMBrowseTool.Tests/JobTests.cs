@@ -83,9 +83,9 @@ namespace RMBrowseTool.Tests
                 SearchFile("10.77.0.17,,,,,rmpass");
 
                 Row("10.77.0.11").Selected = true;
-                Ui.Click(m_form, "m_buttonIdenfity");
+                Ui.Click(m_form, "m_buttonIdentify");
                 Row("10.77.0.17").Selected = true;
-                Ui.Click(m_form, "m_buttonIdenfity");
+                Ui.Click(m_form, "m_buttonIdentify");
 
                 Assert.True(Ui.Pump(() => TestNetwork.Logged("10.77.0.11 IDENTIFY (SCP) 5 s") == 1 &&
                     TestNetwork.Logged("10.77.0.17 IDENTIFY (HTTP)") == 1, 10));
@@ -246,7 +246,7 @@ namespace RMBrowseTool.Tests
             {
                 Start();
                 Ui.Field<ToolStripMenuItem>(m_form, "presetRecallPToolStripMenuItem").PerformClick();
-                int tool = Ui.Field<Process>(m_form, "m_procPesetRecall").Id;
+                int tool = Ui.Field<Process>(m_form, "m_procPresetRecall").Id;
 
                 Assert.True(Ui.Pump(() => File.Exists(args) && File.ReadAllLines(args).Length == 7, 15));
                 int index = NetworkInterface.GetAllNetworkInterfaces().First(n => n.Name == "rmpc0").GetIPProperties().GetIPv4Properties().Index;
@@ -309,7 +309,7 @@ namespace RMBrowseTool.Tests
                 m_manager = new BrowseManager();
                 Start();
                 Ui.Field<ToolStripMenuItem>(m_form, "presetRecallPToolStripMenuItem").PerformClick();
-                int tool = Ui.Field<Process>(m_form, "m_procPesetRecall").Id;
+                int tool = Ui.Field<Process>(m_form, "m_procPresetRecall").Id;
                 Ui.Field<ToolStripMenuItem>(m_form, "m_toolStripMenuItemExit").PerformClick();
                 Assert.True(Ui.Pump(() => m_form.IsDisposed || !m_form.Visible, 5));
                 Assert.True(Ui.Pump(() => !Process.GetProcesses().Any(p => p.Id == tool), 5));
